@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 
 namespace TrenerUstawki
 {
