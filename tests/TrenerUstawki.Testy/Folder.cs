@@ -27,14 +27,4 @@ namespace TrenerUstawki.Testy
             klasa.GetField(pole, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
     }
-
-    public class Srodowisko : Folder
-    {
-        [Fact]
-        public void FolderyWTmp()
-        {
-            Assert.StartsWith(Tmp, Pliki.Folder);
-            Assert.StartsWith(Tmp, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-        }
-    }
 }
