@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -55,10 +54,10 @@ namespace TrenerUstawki {
         public static void Odswiez() {
             if (_pobieranie) return;
             lock (Blokada) {
-                if (_solo == null && File.Exists(PlikSolo)) _solo = Wczytaj(Czytaj(PlikSolo));
-                if (_duo == null && File.Exists(PlikDuo)) _duo = Wczytaj(Czytaj(PlikDuo));
+                if (_solo == null && File.Exists(PlikSolo)) _solo = Wczytaj(Oceny.Czytaj(PlikSolo));
+                if (_duo == null && File.Exists(PlikDuo)) _duo = Wczytaj(Oceny.Czytaj(PlikDuo));
             }
-            if (!(Stary(PlikSolo) || Stary(PlikDuo)) || (DateTime.Now - _ostatniePobranie).TotalMinutes < 30) return;
+            if (!(Oceny.Stary(PlikSolo) || Oceny.Stary(PlikDuo)) || (DateTime.Now - _ostatniePobranie).TotalMinutes < 30) return;
             _pobieranie = true;
             _ostatniePobranie = DateTime.Now;
             new System.Threading.Thread(delegate() {
@@ -78,22 +77,6 @@ namespace TrenerUstawki {
             }) { IsBackground = true }.Start();
         }
 
-        static bool Stary(string plik) {
-            return !File.Exists(plik) || (DateTime.Now - File.GetLastWriteTime(plik)).TotalHours > 12;
-        }
-
-        static string Czytaj(string plik) {
-            try { return File.ReadAllText(plik, Encoding.UTF8); }
-            catch (Exception e) { Pliki.Loguj("Bohaterowie (plik): " + e.Message); return null; }
-        }
-
-        static double D(Dictionary<string, object> d, string k) {
-            object v;
-            if (d == null || !d.TryGetValue(k, out v) || v == null) return 0;
-            try { return Convert.ToDouble(v, CultureInfo.InvariantCulture); }
-            catch (Exception) { return 0; }
-        }
-
         // null, gdy w tekście nie ma listy heroStats.
         static Dictionary<string, StatBohatera> Wczytaj(string json) {
             try {
@@ -106,14 +89,14 @@ namespace TrenerUstawki {
                 foreach (object o in (object[])lista) {
                     var d = o as Dictionary<string, object>;
                     object id, plemiona;
-                    if (d == null || !d.TryGetValue("heroCardId", out id) || id == null || D(d, "averagePosition") <= 0) continue;
-                    var st = new StatBohatera { SrednieMiejsce = D(d, "averagePosition") };
+                    if (d == null || !d.TryGetValue("heroCardId", out id) || id == null || Oceny.D(d, "averagePosition") <= 0) continue;
+                    var st = new StatBohatera { SrednieMiejsce = Oceny.D(d, "averagePosition") };
                     if (d.TryGetValue("tribeStats", out plemiona) && plemiona is object[])
                         foreach (object p in (object[])plemiona) {
                             var dp = p as Dictionary<string, object>;
                             string plemie;
-                            if (dp != null && Rasy.TryGetValue((int)D(dp, "tribe"), out plemie))
-                                st.WplywPlemion[plemie] = D(dp, "impactAveragePosition");
+                            if (dp != null && Rasy.TryGetValue((int)Oceny.D(dp, "tribe"), out plemie))
+                                st.WplywPlemion[plemie] = Oceny.D(dp, "impactAveragePosition");
                         }
                     nowe[id.ToString()] = st;
                 }

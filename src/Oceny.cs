@@ -74,17 +74,17 @@ namespace TrenerUstawki {
         /// <summary>
         /// A missing file counts as stale, so the first run always downloads.
         /// </summary>
-        static bool Stary(string plik) {
+        internal static bool Stary(string plik) {
             return !File.Exists(plik)
                 || (DateTime.Now - File.GetLastWriteTime(plik)).TotalHours > 12; // starszy niż 12 h
         }
 
-        static string Czytaj(string plik) {
+        internal static string Czytaj(string plik) {
             try { return File.ReadAllText(plik, Encoding.UTF8); }
             catch (Exception e) { Pliki.Loguj("Oceny (plik): " + e.Message); return null; }
         }
 
-        static double D(Dictionary<string, object> d, string k) {
+        internal static double D(Dictionary<string, object> d, string k) {
             object v;
             if (d == null || !d.TryGetValue(k, out v) || v == null) return 0;
             // Invariant culture keeps the dot decimal separator from the JSON. A value that cannot
