@@ -130,7 +130,7 @@ namespace TrenerUstawki.Testy
         }
 
         [Fact]
-        public void PobierzRozpakowujeGzip()
+        public async Task PobierzRozpakowujeGzip()
         {
             var wolny = new TcpListener(IPAddress.Loopback, 0);
             wolny.Start();
@@ -159,7 +159,7 @@ namespace TrenerUstawki.Testy
                 string plik = Path.Combine(Tmp, "pobrane.json");
                 Assert.Equal("{\"plemie\":\"Żywiołaki\"}", Bohaterowie.Pobierz("http://127.0.0.1:" + port + "/dane.gz.json", plik));
                 Assert.Equal("{\"plemie\":\"Żywiołaki\"}", File.ReadAllText(plik, Encoding.UTF8));
-                odpowiedz.Wait(5000);
+                await odpowiedz;
             }
             finally { serwer.Close(); }
         }
