@@ -66,12 +66,10 @@ namespace TrenerUstawki {
                     // Parsed before the file is replaced, so a broken reply never overwrites a good copy.
                     string json = Pobierz(AdresSolo, null);
                     var solo = Wczytaj(json);
-                    lock (Blokada) { if (solo != null) _solo = solo; }
-                    File.WriteAllText(PlikSolo, json, Encoding.UTF8);
+                    if (solo != null) { lock (Blokada) _solo = solo; File.WriteAllText(PlikSolo, json, Encoding.UTF8); }
                     json = Pobierz(AdresDuo, null);
                     var duo = Wczytaj(json);
-                    lock (Blokada) { if (duo != null) _duo = duo; }
-                    File.WriteAllText(PlikDuo, json, Encoding.UTF8);
+                    if (duo != null) { lock (Blokada) _duo = duo; File.WriteAllText(PlikDuo, json, Encoding.UTF8); }
                 } catch (Exception e) { Pliki.Loguj("Bohaterowie (pobieranie): " + e.Message); }
                 finally { _pobieranie = false; }
             }) { IsBackground = true }.Start();

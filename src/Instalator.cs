@@ -196,6 +196,9 @@ namespace TrenerUstawki
             try { if (File.Exists(SkrotPulpit)) File.Delete(SkrotPulpit); } catch (Exception) { }
             try { if (File.Exists(SkrotAutostart)) File.Delete(SkrotAutostart); } catch (Exception) { }
 
+            // Komunikat przed startem cmd.exe: okno zamyka się zaraz po nim, zanim folder zostanie usunięty.
+            MessageBox.Show(J.T("Trener Ustawki został odinstalowany.", "Trener Ustawki has been uninstalled.") + (danetez ? "" : J.T("\nTwoje dane zostały w: ", "\nYour data stays in: ") + Pliki.Folder),
+                "Trener Ustawki", MessageBoxButton.OK, MessageBoxImage.Information);
             // Sam exe działa z tego folderu – usuwamy go dopiero po zamknięciu procesu:
             // cmd.exe odczekuje chwilę (ping) i dopiero wtedy usuwa folder.
             string polecenie = "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + FolderProgramu + "\"" + (danetez ? " & rmdir /s /q \"" + Pliki.Folder + "\"" : "");
@@ -208,8 +211,6 @@ namespace TrenerUstawki
             }
             catch (Exception ex) { Pliki.Loguj("Odinstalowanie: " + ex.Message); }
 
-            MessageBox.Show(J.T("Trener Ustawki został odinstalowany.", "Trener Ustawki has been uninstalled.") + (danetez ? "" : J.T("\nTwoje dane zostały w: ", "\nYour data stays in: ") + Pliki.Folder),
-                "Trener Ustawki", MessageBoxButton.OK, MessageBoxImage.Information);
             // Returns true once removal has been started, even if cmd.exe could not be launched.
             return true;
         }

@@ -5,7 +5,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -129,39 +131,80 @@ namespace TrenerUstawki.Testy
             finally { Bohaterowie.TrybDuo = false; }
         }
 
-        [Fact]
-        public async Task PobierzRozpakowujeGzip()
+        // Serwer HTTP na 127.0.0.1 (wolny port): każde zapytanie dostaje `odpowiedz`, aż do zamknięcia.
+        static HttpListener Serwer(Action<HttpListenerContext> odpowiedz, out string adres)
         {
             var wolny = new TcpListener(IPAddress.Loopback, 0);
             wolny.Start();
-            int port = ((IPEndPoint)wolny.LocalEndpoint).Port;
+            adres = "http://127.0.0.1:" + ((IPEndPoint)wolny.LocalEndpoint).Port + "/";
             wolny.Stop();
             var serwer = new HttpListener();
-            serwer.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            serwer.Prefixes.Add(adres);
             serwer.Start();
-            try
+            Task.Run(() => { try { while (true) odpowiedz(serwer.GetContext()); } catch (Exception) { } });
+            return serwer;
+        }
+
+        static void Odpowiedz(HttpListenerContext k, byte[] tresc)
+        {
+            k.Response.ContentType = "application/json";
+            k.Response.ContentLength64 = tresc.Length;
+            k.Response.OutputStream.Write(tresc, 0, tresc.Length);
+            k.Response.Close();
+        }
+
+        [Fact]
+        public void PobierzRozpakowujeGzip()
+        {
+            using (Serwer(k =>
             {
-                var odpowiedz = Task.Run(() =>
+                var bufor = new MemoryStream();
+                using (var gz = new GZipStream(bufor, CompressionMode.Compress, true))
                 {
-                    var k = serwer.GetContext();
-                    var bufor = new MemoryStream();
-                    using (var gz = new GZipStream(bufor, CompressionMode.Compress, true))
-                    {
-                        byte[] tekst = Encoding.UTF8.GetBytes("{\"plemie\":\"Żywiołaki\"}");
-                        gz.Write(tekst, 0, tekst.Length);
-                    }
-                    k.Response.AddHeader("Content-Encoding", "gzip");
-                    k.Response.ContentType = "application/json";
-                    k.Response.ContentLength64 = bufor.Length;
-                    k.Response.OutputStream.Write(bufor.ToArray(), 0, (int)bufor.Length);
-                    k.Response.Close();
-                });
+                    byte[] tekst = Encoding.UTF8.GetBytes("{\"plemie\":\"Żywiołaki\"}");
+                    gz.Write(tekst, 0, tekst.Length);
+                }
+                k.Response.AddHeader("Content-Encoding", "gzip");
+                Odpowiedz(k, bufor.ToArray());
+            }, out string adres))
+            {
                 string plik = Path.Combine(Tmp, "pobrane.json");
-                Assert.Equal("{\"plemie\":\"Żywiołaki\"}", Bohaterowie.Pobierz("http://127.0.0.1:" + port + "/dane.gz.json", plik));
+                Assert.Equal("{\"plemie\":\"Żywiołaki\"}", Bohaterowie.Pobierz(adres + "dane.gz.json", plik));
                 Assert.Equal("{\"plemie\":\"Żywiołaki\"}", File.ReadAllText(plik, Encoding.UTF8));
-                await odpowiedz;
             }
-            finally { serwer.Close(); }
+        }
+
+        // Adresy API statystyk bohaterów kierowane na serwer testu zamiast do sieci.
+        class NaSerwer : IWebRequestCreate
+        {
+            readonly string _adres;
+            public NaSerwer(string adres) { _adres = adres; }
+            public WebRequest Create(Uri uri) => WebRequest.CreateHttp(_adres + uri.PathAndQuery.TrimStart('/'));
+        }
+
+        [Fact]
+        public void BohaterowieUcietaOdpowiedzNieNadpisujePliku()
+        {
+            string dobry = "{\"heroStats\":[{\"heroCardId\":\"TB_BaconShop_HERO_52\",\"averagePosition\":3.9}]}";
+            string[] pliki = { Path.Combine(Pliki.Folder, "bohaterowie.json"), Path.Combine(Pliki.Folder, "bohaterowie_duo.json") };
+            foreach (string p in pliki)
+            {
+                File.WriteAllText(p, dobry, Encoding.UTF8);
+                File.SetLastWriteTime(p, DateTime.Now.AddDays(-1));
+            }
+            int zapytan = 0;
+            using (Serwer(k => { Interlocked.Increment(ref zapytan); Odpowiedz(k, Encoding.UTF8.GetBytes("{\"heroStats\":[{\"heroCa")); }, out string adres))
+            {
+                WebRequest.RegisterPrefix("https://static.zerotoheroes.com/", new NaSerwer(adres));
+                Bohaterowie.Odswiez();
+                var pobieranie = typeof(Bohaterowie).GetField("_pobieranie", BindingFlags.NonPublic | BindingFlags.Static);
+                for (int i = 0; i < 400 && (bool)pobieranie.GetValue(null); i++) Thread.Sleep(50);
+            }
+            Zapomnij(typeof(Bohaterowie), "_solo");
+            Zapomnij(typeof(Bohaterowie), "_duo");
+
+            Assert.Equal(2, zapytan);
+            foreach (string p in pliki) Assert.Equal(dobry, File.ReadAllText(p, Encoding.UTF8));
         }
 
         [Fact]
