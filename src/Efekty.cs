@@ -16,6 +16,7 @@ namespace TrenerUstawki
         static readonly object Blokada = new object();
         static Dictionary<string, EfektKarty> _baza;
         static bool _zmiany;
+        static bool _bladOdczytu;
         static DateTime _ostatniZapis = DateTime.MinValue;
         static readonly CultureInfo Ci = CultureInfo.InvariantCulture;
 
@@ -24,10 +25,11 @@ namespace TrenerUstawki
         // karta \t n \t sumaPrzerw \t nPrzerw \t sumaA \t sumaH \t naSiebie \t sumaWyz \t nPar \t token (karta,a,h,poziom,cechy)
         static void Wczytaj()
         {
-            // The dictionary is created before reading. A missing or unreadable file therefore
-            // leaves an empty store, and loading is not retried.
-            if (_baza != null) return;
-            _baza = new Dictionary<string, EfektKarty>(StringComparer.Ordinal);
+            // A missing file leaves an empty store. An unreadable one is read again on the next
+            // call, and until then Zapisz does not overwrite it.
+            if (_baza != null && !_bladOdczytu) return;
+            if (_baza == null) _baza = new Dictionary<string, EfektKarty>(StringComparer.Ordinal);
+            _bladOdczytu = false;
             try
             {
                 if (!File.Exists(Plik)) return;
@@ -66,7 +68,7 @@ namespace TrenerUstawki
                     _baza[t[0]] = e;
                 }
             }
-            catch (Exception ex) { Pliki.Loguj("Efekty: " + ex.Message); }
+            catch (Exception ex) { _bladOdczytu = true; Pliki.Loguj("Efekty: " + ex.Message); }
         }
 
         /// <summary>
@@ -97,8 +99,9 @@ namespace TrenerUstawki
         public static EfektKarty Dla(string karta)
         {
             if (karta == null) return null;
-            // Cards seen fewer than 3 times are treated as unknown and return null.
-            lock (Blokada) { Wczytaj(); EfektKarty e; return _baza.TryGetValue(karta, out e) && e.N >= 3 ? e : null; }
+            // Cards seen fewer than 3 times are treated as unknown and return null. Others return a
+            // copy, read outside the lock while Ucz may change the stored entry.
+            lock (Blokada) { Wczytaj(); EfektKarty e; return _baza.TryGetValue(karta, out e) && e.N >= 3 ? e.Kopia() : null; }
         }
 
         public static int Ile { get { lock (Blokada) { Wczytaj(); return _baza.Count(kv => kv.Value.N >= 3); } } }
@@ -107,7 +110,7 @@ namespace TrenerUstawki
         {
             lock (Blokada)
             {
-                if (!_zmiany || _baza == null) return;
+                if (!_zmiany || _baza == null || _bladOdczytu) return;
                 try
                 {
                     Directory.CreateDirectory(Pliki.Folder);

@@ -46,6 +46,7 @@ namespace TrenerUstawki
         private static Dictionary<string, List<StronnikSym>> _baza;
         private static readonly object Blokada = new object();
         private static bool _zmiany;
+        private static bool _bladOdczytu;
         private static DateTime _ostatniZapis = DateTime.MinValue;
 
         private static string Plik
@@ -54,13 +55,15 @@ namespace TrenerUstawki
         }
 
         /// <summary>
-        /// Callers hold Blokada. Loading happens once, and a failed or missing file leaves an empty
-        /// dictionary with no retry.
+        /// Callers hold Blokada. Loading happens once, and a missing file leaves an empty
+        /// dictionary. A failed read is retried on the next call, and until then Zapisz does not
+        /// overwrite the file.
         /// </summary>
         private static void Wczytaj()
         {
-            if (_baza != null) return;
-            _baza = new Dictionary<string, List<StronnikSym>>(StringComparer.Ordinal);
+            if (_baza != null && !_bladOdczytu) return;
+            if (_baza == null) _baza = new Dictionary<string, List<StronnikSym>>(StringComparer.Ordinal);
+            _bladOdczytu = false;
             try
             {
                 if (!File.Exists(Plik)) return;
@@ -94,7 +97,7 @@ namespace TrenerUstawki
                     if (lista.Count > 0) _baza[pola[0]] = lista;
                 }
             }
-            catch (Exception ex) { Pliki.Loguj("Agonie: " + ex.Message); }
+            catch (Exception ex) { _bladOdczytu = true; Pliki.Loguj("Agonie: " + ex.Message); }
         }
 
         public static void Ucz(string karta, List<StronnikSym> tokeny)
@@ -132,7 +135,7 @@ namespace TrenerUstawki
         {
             lock (Blokada)
             {
-                if (!_zmiany || _baza == null) return;
+                if (!_zmiany || _baza == null || _bladOdczytu) return;
                 try
                 {
                     Directory.CreateDirectory(Pliki.Folder);
@@ -164,6 +167,7 @@ namespace TrenerUstawki
         public double SumaWyzwolen;
         public int NPar;
         public StronnikSym Token;
+        public EfektKarty Kopia() => (EfektKarty)MemberwiseClone();
 
         public int Przerwa
         {

@@ -50,8 +50,7 @@ td{padding:6px 8px;border-bottom:1px solid #24242f}
             sb.Append($"<h1>{H(tytul)}</h1>");
             // The link is appended as ready markup, without HTML encoding.
             if (!string.IsNullOrEmpty(link)) sb.Append(link);
-            // gry must hold at least one entry, because Last() throws on an empty list.
-            sb.Append($"<div class='pod'>Gier w historii: {n}. Ostatnia: {H(gry.Last().Data)}</div>");
+            sb.Append($"<div class='pod'>Gier w historii: {n}. Ostatnia: {H(gry.LastOrDefault()?.Data)}</div>");
 
             sb.Append("<div class='kafle'>");
             sb.Append($"<div class='kafel'><b>{Sr(gry.Select(g => g.Miejsce))}</b><span>średnie miejsce</span></div>");

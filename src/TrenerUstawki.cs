@@ -12,15 +12,17 @@ namespace TrenerUstawki
         private static readonly object Blokada = new object();
         private static Dictionary<string, string[]> _karty;          // id -> {nazwa, plemiona, poziom}
         private static bool _zmiany;
+        private static bool _bladOdczytu;
         private static DateTime _ostatniZapis = DateTime.MinValue;
         private static string Plik => Path.Combine(Pliki.Folder, "karty2.txt");
 
         private static void Wczytaj()
         {
-            // Loads only once. If the read throws, the empty dictionary stays and the file is not
-            // read again.
-            if (_karty != null) return;
-            _karty = new Dictionary<string, string[]>(StringComparer.Ordinal);
+            // Loads only once. If the read throws, the file is read again on the next call, and
+            // until then Zapisz does not overwrite it.
+            if (_karty != null && !_bladOdczytu) return;
+            if (_karty == null) _karty = new Dictionary<string, string[]>(StringComparer.Ordinal);
+            _bladOdczytu = false;
             try
             {
                 if (File.Exists(Plik))
@@ -34,7 +36,7 @@ namespace TrenerUstawki
                             _karty[c[0]] = new[] { c[1], c[2], c.Length >= 4 ? c[3] : "" };
                     }
             }
-            catch (Exception ey) { Pliki.Loguj("Karty: " + ey.Message); }
+            catch (Exception ey) { _bladOdczytu = true; Pliki.Loguj("Karty: " + ey.Message); }
         }
 
         // Dopisuje widziane karty. Istniejący wpis jest zmieniany tylko wtedy, gdy nowe dane
@@ -75,7 +77,7 @@ namespace TrenerUstawki
         {
             lock (Blokada)
             {
-                if (!_zmiany || _karty == null) return;
+                if (!_zmiany || _karty == null || _bladOdczytu) return;
                 try
                 {
                     Directory.CreateDirectory(Pliki.Folder);

@@ -18,6 +18,12 @@ namespace TrenerUstawki.Testy
 
         static StronnikSym S(int atak, int zdrowie) => new StronnikSym { Atak = atak, Zdrowie = zdrowie };
 
+        // Plik chwilowo trzymany przez inny proces: wczytanie go się nie udaje.
+        static void Zajety(string plik, System.Action wczytaj)
+        {
+            using (new FileStream(Path.Combine(Pliki.Folder, plik), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) wczytaj();
+        }
+
         [Fact]
         public void SymulatorTarczaJadProwokacjaOdrodzenieAgonia()
         {
@@ -76,6 +82,14 @@ namespace TrenerUstawki.Testy
             Assert.Equal("Robot", Karty.Nazwa("TEST_K2"));
             Assert.Equal(new[] { "MECH", "DEMON" }, Karty.Plemiona("TEST_K2"));
             Assert.Null(Karty.Plemiona("TEST_K3"));
+            // nieudany odczyt nie kończy się nadpisaniem pliku samymi nowymi kartami
+            Zajety("karty2.txt", () => { Zapomnij(typeof(Karty), "_karty"); Assert.Null(Karty.Nazwa("TEST_K1")); });
+            var s3 = new StanGry();
+            s3.WidzianeKarty["TEST_K3"] = new KeyValuePair<string, string>("Nowa", "");
+            Karty.Scal(s3);
+            Karty.Zapisz();
+            Zapomnij(typeof(Karty), "_karty");
+            Assert.Equal("Kot", Karty.Nazwa("TEST_K1"));
 
             var token = new StronnikSym { Karta = "TEST_TOK", Atak = 2, Zdrowie = 1, Poziom = 3, Tarcza = true, Jad = true };
             for (int i = 0; i < 3; i++) Efekty.Ucz("TEST_EFEKT", 2, 3, 1, true, token, i == 0);
@@ -90,6 +104,11 @@ namespace TrenerUstawki.Testy
             Assert.True(e.Token.Tarcza && e.Token.Jad && !e.Token.Prowokacja);
             Assert.Equal(3, e.Token.Poziom);
             Assert.Null(Efekty.Dla("TEST_RZADKI"));
+            Zajety("efekty2.txt", () => { Zapomnij(typeof(Efekty), "_baza"); Assert.Null(Efekty.Dla("TEST_EFEKT")); });
+            Efekty.Ucz("TEST_RZADKI", 1, 1, 1, false, null, true);
+            Efekty.Zapisz();
+            Zapomnij(typeof(Efekty), "_baza");
+            Assert.Equal(3, Efekty.Dla("TEST_EFEKT").N);
 
             Agonie.Ucz("TEST_AGONIE", Enumerable.Range(0, 9).Select(i => new StronnikSym { Karta = "T" + i, Atak = i, Zdrowie = 1, Prowokacja = i == 0, Odrodzenie = i == 1 }).ToList());
             Agonie.Zapisz();
@@ -99,6 +118,11 @@ namespace TrenerUstawki.Testy
             Assert.True(tokeny[0].Prowokacja && !tokeny[0].Odrodzenie);
             Assert.True(tokeny[1].Odrodzenie && !tokeny[1].Prowokacja);
             Assert.Equal(6, tokeny[6].Atak);
+            Zajety("agonie.txt", () => { Zapomnij(typeof(Agonie), "_baza"); Assert.Null(Agonie.Dla("TEST_AGONIE")); });
+            Agonie.Ucz("TEST_NOWA", tokeny);
+            Agonie.Zapisz();
+            Zapomnij(typeof(Agonie), "_baza");
+            Assert.Equal(7, Agonie.Dla("TEST_AGONIE").Count);
         }
     }
 }
