@@ -156,7 +156,7 @@ namespace TrenerUstawki {
         /// żeby nie czytać całego logu.</summary>
         private static long StartOstatniejGry(string plik) {
             try {
-                byte[] wzor = System.Text.Encoding.ASCII.GetBytes("GameState.DebugPrintPower() - CREATE_GAME");
+                byte[] wzor = System.Text.Encoding.ASCII.GetBytes(LogParser.ZnacznikNowejGry);
                 using (FileStream fs = new FileStream(plik, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
                     long dlugosc = fs.Length;
                     // Each block is read with 256 extra bytes past its end, so a marker that

@@ -66,7 +66,7 @@ namespace TrenerUstawki
                 // A missing or unparsable version file leaves 0, so the install proceeds.
                 if (File.Exists(ExeProgramu) && File.Exists(wFile))
                     int.TryParse(File.ReadAllText(wFile).Trim(), out wersjaInstal);
-                if (File.Exists(ExeProgramu) && wersjaInstal >= 33)
+                if (File.Exists(ExeProgramu) && wersjaInstal >= Aktualizacje.MojaWersja)
                 {
                     Process.Start(new ProcessStartInfo(ExeProgramu) { WorkingDirectory = FolderProgramu });
                     return true;

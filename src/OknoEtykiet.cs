@@ -55,10 +55,11 @@ namespace TrenerUstawki
             SourceInitialized += delegate
             {
                 IntPtr h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                // Adds extended styles (index -20): 0x20 lets clicks pass through, 0x80 keeps the
-                // window out of Alt+Tab, and 0x08000000 stops it taking focus. IsHitTestVisible
-                // alone would not pass clicks on to the window underneath.
-                SetWindowLong(h, -20, GetWindowLong(h, -20) | 0x20 | 0x80 | 0x08000000);
+                // Adds extended styles: WS_EX_TRANSPARENT lets clicks pass through, WS_EX_TOOLWINDOW
+                // keeps the window out of Alt+Tab, and WS_EX_NOACTIVATE stops it taking focus.
+                // IsHitTestVisible alone would not pass clicks on to the window underneath.
+                SetWindowLong(h, OknoStrzalki.GWL_EXSTYLE, GetWindowLong(h, OknoStrzalki.GWL_EXSTYLE)
+                    | OknoStrzalki.WS_EX_TRANSPARENT | OknoStrzalki.WS_EX_TOOLWINDOW | OknoStrzalki.WS_EX_NOACTIVATE);
             };
         }
 

@@ -69,7 +69,7 @@ namespace TrenerUstawki
         /// pass clicks through to the window underneath, keep the window out of Alt+Tab and stop it
         /// taking focus. They are ORed into the current value so the styles WPF already set stay.
         /// </summary>
-        void UstawStyl(IntPtr h) => SetWindowLong(h, -20,
-            GetWindowLong(h, -20) | 0x20 | 0x80 | 0x8000000);
+        void UstawStyl(IntPtr h) => SetWindowLong(h, OknoStrzalki.GWL_EXSTYLE, GetWindowLong(h, OknoStrzalki.GWL_EXSTYLE)
+            | OknoStrzalki.WS_EX_TRANSPARENT | OknoStrzalki.WS_EX_TOOLWINDOW | OknoStrzalki.WS_EX_NOACTIVATE);
     }
 }

@@ -95,7 +95,7 @@ namespace TrenerUstawki
 
             var podpis = new TextBlock
             {
-                Text = J.T("Hearthstone Battlegrounds · wersja ", "Hearthstone Battlegrounds · version ") + 33, FontFamily = Styl.Tekstowa,
+                Text = J.T("Hearthstone Battlegrounds · wersja ", "Hearthstone Battlegrounds · version ") + Aktualizacje.MojaWersja, FontFamily = Styl.Tekstowa,
                 FontSize = 13, Foreground = Styl.Szary,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 232, 0, 0),

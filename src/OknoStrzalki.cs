@@ -39,10 +39,10 @@ namespace TrenerUstawki
         // W kalibracji zdejmujemy to i okno wraca do zwyklego, przeciaganego.
         [DllImport("user32.dll")] private static extern int GetWindowLong(IntPtr hWnd, int idx);
         [DllImport("user32.dll")] private static extern int SetWindowLong(IntPtr hWnd, int idx, int val);
-        private const int GWL_EXSTYLE = -20;
-        private const int WS_EX_TRANSPARENT = 0x00000020;
-        private const int WS_EX_TOOLWINDOW = 0x00000080;     // poza paskiem zadan Windows
-        private const int WS_EX_NOACTIVATE = 0x08000000;     // klik na niej NIE aktywuje okna
+        internal const int GWL_EXSTYLE = -20;
+        internal const int WS_EX_TRANSPARENT = 0x00000020;
+        internal const int WS_EX_TOOLWINDOW = 0x00000080;     // poza paskiem zadan Windows
+        internal const int WS_EX_NOACTIVATE = 0x08000000;     // klik na niej NIE aktywuje okna
 
         private static string PlikPozycji { get { return Path.Combine(Pliki.Folder, "strzalka.txt"); } }
 

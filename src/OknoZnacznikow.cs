@@ -35,10 +35,10 @@ namespace TrenerUstawki
             {
                 IntPtr uchwyt = new WindowInteropHelper(this).Handle;
                 // Runs on SourceInitialized because the native handle only exists from then on.
-                // -20 is GWL_EXSTYLE; 0x20 (WS_EX_TRANSPARENT) sends mouse input to the window
-                // beneath, 0x80 (WS_EX_TOOLWINDOW) keeps it out of Alt+Tab, and 0x08000000
-                // (WS_EX_NOACTIVATE) stops it from taking focus.
-                SetWindowLong(uchwyt, -20, GetWindowLong(uchwyt, -20) | 0x20 | 0x80 | 0x08000000);
+                // WS_EX_TRANSPARENT sends mouse input to the window beneath, WS_EX_TOOLWINDOW keeps
+                // it out of Alt+Tab, and WS_EX_NOACTIVATE stops it from taking focus.
+                SetWindowLong(uchwyt, OknoStrzalki.GWL_EXSTYLE, GetWindowLong(uchwyt, OknoStrzalki.GWL_EXSTYLE)
+                    | OknoStrzalki.WS_EX_TRANSPARENT | OknoStrzalki.WS_EX_TOOLWINDOW | OknoStrzalki.WS_EX_NOACTIVATE);
             };
         }
 
