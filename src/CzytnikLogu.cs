@@ -169,7 +169,7 @@ namespace TrenerUstawki {
                         long poczatek = Math.Max(0, koniec - Krok);
                         // This keeps the read inside the file. For a 10 MB file, the first block
                         // starts at 6 MB and reads 4 MB, not 4 MB + 256.
-                        int dl = (int)Math.Min((long)buf.Length, dlugosc - poczatek);
+                        int dl = (int)Math.Min(buf.Length, dlugosc - poczatek);
                         fs.Seek(poczatek, SeekOrigin.Begin);
                         int wczyt = 0, r;
                         while (wczyt < dl && (r = fs.Read(buf, wczyt, dl - wczyt)) > 0) wczyt += r;

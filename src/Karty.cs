@@ -81,8 +81,8 @@ namespace TrenerUstawki
                 try
                 {
                     Directory.CreateDirectory(Pliki.Folder);
-                    File.WriteAllLines(Plik, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(_karty,
-                        k => k.Key + "\t" + k.Value[0] + "\t" + k.Value[1] + "\t" + k.Value[2])), new UTF8Encoding(true));
+                    File.WriteAllLines(Plik, _karty.Select(
+                        k => k.Key + "\t" + k.Value[0] + "\t" + k.Value[1] + "\t" + k.Value[2]).ToArray(), new UTF8Encoding(true));
                     // The flag is cleared only after a successful write, so a failed save is
                     // retried on the next call.
                     _zmiany = false;

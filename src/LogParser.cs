@@ -102,19 +102,19 @@ namespace TrenerUstawki {
       public bool Siebie;
     }
 
-    static readonly System.Text.RegularExpressions.Regex ReIdWNawiasie = new System.Text.RegularExpressions.Regex(@"\bid=(\d+)\b", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReNazwaWNawiasie = new System.Text.RegularExpressions.Regex(@"entityName=(.*?) id=\d+", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReTag = new System.Text.RegularExpressions.Regex(@"^tag=(\S+) value=(\S*)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReGameEntity = new System.Text.RegularExpressions.Regex(@"^GameEntity EntityID=(\d+)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex RePlayer = new System.Text.RegularExpressions.Regex(@"^Player EntityID=(\d+) PlayerID=(\d+)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReFull = new System.Text.RegularExpressions.Regex(@"^FULL_ENTITY - Creating ID=(\d+) CardID=(\S*)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReUpdate = new System.Text.RegularExpressions.Regex(@"^(?:FULL_ENTITY|SHOW_ENTITY|CHANGE_ENTITY) - Updating (?:Entity=)?(.*?) CardID=(\S*)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReTagChange = new System.Text.RegularExpressions.Regex(@"^TAG_CHANGE Entity=(.*) tag=(\S+) value=(\S*)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex RePlayerName = new System.Text.RegularExpressions.Regex(@"^PlayerID=(\d+), PlayerName=(.*)$", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReKartaWNawiasie = new System.Text.RegularExpressions.Regex(@"\bcardId=(\S+)", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReChoice = new System.Text.RegularExpressions.Regex(@"Player=(.*?) TaskList=.*ChoiceType=MULLIGAN", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReWybor = new System.Text.RegularExpressions.Regex(@"^id=\d+ Player=(.*?) TaskList=\S* ChoiceType=GENERAL", System.Text.RegularExpressions.RegexOptions.Compiled);
-    static readonly System.Text.RegularExpressions.Regex ReBlokZrodlo = new System.Text.RegularExpressions.Regex(@"^BLOCK_START BlockType=TRIGGER Entity=\[.*?\bid=(\d+)\b", System.Text.RegularExpressions.RegexOptions.Compiled);
+    static readonly Regex ReIdWNawiasie = new Regex(@"\bid=(\d+)\b", RegexOptions.Compiled);
+    static readonly Regex ReNazwaWNawiasie = new Regex(@"entityName=(.*?) id=\d+", RegexOptions.Compiled);
+    static readonly Regex ReTag = new Regex(@"^tag=(\S+) value=(\S*)", RegexOptions.Compiled);
+    static readonly Regex ReGameEntity = new Regex(@"^GameEntity EntityID=(\d+)", RegexOptions.Compiled);
+    static readonly Regex RePlayer = new Regex(@"^Player EntityID=(\d+) PlayerID=(\d+)", RegexOptions.Compiled);
+    static readonly Regex ReFull = new Regex(@"^FULL_ENTITY - Creating ID=(\d+) CardID=(\S*)", RegexOptions.Compiled);
+    static readonly Regex ReUpdate = new Regex(@"^(?:FULL_ENTITY|SHOW_ENTITY|CHANGE_ENTITY) - Updating (?:Entity=)?(.*?) CardID=(\S*)", RegexOptions.Compiled);
+    static readonly Regex ReTagChange = new Regex(@"^TAG_CHANGE Entity=(.*) tag=(\S+) value=(\S*)", RegexOptions.Compiled);
+    static readonly Regex RePlayerName = new Regex(@"^PlayerID=(\d+), PlayerName=(.*)$", RegexOptions.Compiled);
+    static readonly Regex ReKartaWNawiasie = new Regex(@"\bcardId=(\S+)", RegexOptions.Compiled);
+    static readonly Regex ReChoice = new Regex(@"Player=(.*?) TaskList=.*ChoiceType=MULLIGAN", RegexOptions.Compiled);
+    static readonly Regex ReWybor = new Regex(@"^id=\d+ Player=(.*?) TaskList=\S* ChoiceType=GENERAL", RegexOptions.Compiled);
+    static readonly Regex ReBlokZrodlo = new Regex(@"^BLOCK_START BlockType=TRIGGER Entity=\[.*?\bid=(\d+)\b", RegexOptions.Compiled);
 
     /// <summary>
     /// Reset must run before any line, because it creates every dictionary the parser reads.

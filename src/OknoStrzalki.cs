@@ -80,8 +80,8 @@ namespace TrenerUstawki
                 StrokeThickness = 3d,
                 Width = Szer,
                 Height = Wys,
-                Stretch = System.Windows.Media.Stretch.Uniform,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Stretch = Stretch.Uniform,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 12, ShadowDepth = 0, Opacity = 0.9 },
             };
 
@@ -93,11 +93,11 @@ namespace TrenerUstawki
                 Padding = new Thickness(6, 3, 6, 3),
                 TextAlignment = TextAlignment.Center,
                 TextWrapping = TextWrapping.Wrap,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 Visibility = Visibility.Collapsed
             };
 
-            var panel = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Bottom };
+            var panel = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
             panel.Children.Add(_podpis);
             panel.Children.Add(_ksztalt);
             Content = panel;
@@ -165,7 +165,7 @@ namespace TrenerUstawki
             if (src != null && src.CompositionTarget != null)
             {
                 Matrix mm = src.CompositionTarget.TransformFromDevice;
-                sx = mm.M11; sy = src.CompositionTarget.TransformFromDevice.M22;
+                sx = mm.M11; sy = mm.M22;
             }
             // The client rect starts at 0,0, so Right and Bottom are the width and height.
             r = new Rect(p.X * sx, p.Y * sy, cr.Right * sx, cr.Bottom * sy);

@@ -173,13 +173,13 @@ namespace TrenerUstawki
                     { "subject", "Trener Ustawki – opinia (" + (ocena > 0 ? ocena + "/5" : "bez oceny") + ")" },
                     { "from_name", "Trener Ustawki" }, { "message", tresc } };
                 string json = new JavaScriptSerializer().Serialize(dane);
-                using (var wc = new System.Net.WebClient())
+                using (var wc = new WebClient())
                 {
                     // UTF-8 keeps Polish characters in the message intact.
                     wc.Encoding = System.Text.Encoding.UTF8;
-                    wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
-                    wc.Headers[System.Net.HttpRequestHeader.Accept] = "application/json";   // prosimy serwer o odpowiedź JSON
-                    wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "TrenerUstawki/" + Aktualizacje.MojaWersja;
+                    wc.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    wc.Headers[HttpRequestHeader.Accept] = "application/json";   // prosimy serwer o odpowiedź JSON
+                    wc.Headers[HttpRequestHeader.UserAgent] = "TrenerUstawki/" + Aktualizacje.MojaWersja;
                     string odp = wc.UploadString(Adres, "POST", json);
                     // Only the first 200 characters of the reply are logged.
                     Pliki.Loguj("Opinia wyslana: " + (odp.Length > 200 ? odp.Substring(0, 200) : odp));

@@ -38,7 +38,7 @@ namespace TrenerUstawki
         private readonly bool _doPrawej;
         private bool _zapisana;
         private string _ostatni;
-        private readonly System.Windows.Media.ScaleTransform _skala = new System.Windows.Media.ScaleTransform(1, 1);
+        private readonly ScaleTransform _skala = new ScaleTransform(1, 1);
         private string PlikPozycji { get { return Uklad.Plik(_klucz); } }
 
         public PanelOkno(string klucz, string tytul, double refX, double refY, bool doPrawej, double szerokosc)
@@ -60,7 +60,7 @@ namespace TrenerUstawki
             };
             // The lock state is applied once for the current setting, then again on every change.
             blokada();
-            Uklad.ZmianaBlokady += () => blokada();
+            Uklad.ZmianaBlokady += blokada;
             // DragMove returns only after the button is released, so the final position is what
             // gets saved.
             pasek.MouseLeftButtonDown += (s, e) => { if (Uklad.Zablokowane) return; try { DragMove(); ZapiszPozycje(); } catch (Exception) { } };
@@ -72,7 +72,7 @@ namespace TrenerUstawki
             Content = ramka;
 
             // pozycja względem ROBOCZEGO obszaru głównego ekranu (pasek zadań nie zasłania)
-            var area = System.Windows.SystemParameters.WorkArea;
+            var area = SystemParameters.WorkArea;
             // For example, a 1040-high work area gives d ≈ 0.963. Then refX 1700 with doPrawej
             // places the window about 212 px left of the right edge, since (1920−1700)·0.963 ≈
             // 212.
@@ -83,9 +83,8 @@ namespace TrenerUstawki
             Top = area.Top + refY * d;
             // A valid saved position overrides the default computed just above.
             WczytajPozycje();
-            Action domyslna = () => { _zapisana = false; UstawDomyslnie(); };
             // Clearing _zapisana lets UstawDomyslnie move the window again.
-            Uklad.Przywrocono += domyslna;                 // przelicz pozycję po powrocie do domyślnego
+            Uklad.Przywrocono += () => { _zapisana = false; UstawDomyslnie(); };   // przelicz pozycję po powrocie do domyślnego
         }
 
         /// <summary>Ustawia okno na domyślnym miejscu. Nie rusza okna zapisanego przez użytkownika.</summary>
