@@ -52,13 +52,13 @@ namespace TrenerUstawki {
         }
 
         private void Petla() {
-            DateTime ostatniaPetra = DateTime.MinValue;
+            DateTime ostatnieSzukanie = DateTime.MinValue;
             while (!_stop) {
                 try {
                     // Folder and file are re-checked every 5 s, while new lines are read every 300
                     // ms.
-                    if ((DateTime.Now - ostatniaPetra).TotalSeconds > 5) {
-                        ostatniaPetra = DateTime.Now;
+                    if ((DateTime.Now - ostatnieSzukanie).TotalSeconds > 5) {
+                        ostatnieSzukanie = DateTime.Now;
                         string folderZUstawien = _folderZUstawien;
                         // Typowo folder Logów jest stały – nie szukaj go co 5 s od nowa.
                         string folder = _znanyFolder != null && folderZUstawien == _znanyZUstawien && Directory.Exists(_znanyFolder)
@@ -224,10 +224,10 @@ namespace TrenerUstawki {
                     // No external resources are resolved while loading the config.
                     d.XmlResolver = null;
                     d.Load(cfg);
-                    var dok = d.SelectSingleNode("//HearthstoneDirectory");
-                    var ppk = d.SelectSingleNode("//HearthstoneLogsDirectoryName");
-                    if (dok != null && dok.InnerText.Length > 0)
-                        kandydaci.Add(Path.Combine(dok.InnerText, ppk != null && ppk.InnerText.Length > 0 ? ppk.InnerText : "Logs"));
+                    var folderGry = d.SelectSingleNode("//HearthstoneDirectory");
+                    var nazwaLogow = d.SelectSingleNode("//HearthstoneLogsDirectoryName");
+                    if (folderGry != null && folderGry.InnerText.Length > 0)
+                        kandydaci.Add(Path.Combine(folderGry.InnerText, nazwaLogow != null && nazwaLogow.InnerText.Length > 0 ? nazwaLogow.InnerText : "Logs"));
                 }
             } catch (Exception) { }
             string[] rejestr = { @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Hearthstone",

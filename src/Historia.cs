@@ -43,8 +43,8 @@ namespace TrenerUstawki
         /// </summary>
         public static string Klucz(string plikLogu, StanGry s)
         {
-            string dzien = Path.GetFileName(Path.GetDirectoryName(plikLogu) ?? "");
-            return dzien + "|" + (s.StartGry ?? "");
+            string folder = Path.GetFileName(Path.GetDirectoryName(plikLogu) ?? "");
+            return folder + "|" + (s.StartGry ?? "");
         }
 
         // Dopisuje zakończoną grę do historii; zwraca false, gdy gra nie jest

@@ -227,10 +227,10 @@ namespace TrenerUstawki {
         if (_zbieramOpcje) _opcjeBohatera.Clear();
       } else if (tresc.StartsWith("id=", StringComparison.Ordinal)) {
         _zbieramOpcje = false;
-        var umie = ReWybor.Match(tresc);
+        var wybor = ReWybor.Match(tresc);
         // GENERAL choices are collected only for the local player, and only once that player is
         // known.
-        _zbieramWybor = umie.Success && _lokalny != null && umie.Groups[1].Value == _lokalny;
+        _zbieramWybor = wybor.Success && _lokalny != null && wybor.Groups[1].Value == _lokalny;
         _wyborOpcje.Clear();
       } else if (_zbieramWybor && tresc.StartsWith("Entities[", StringComparison.Ordinal)) {
         int k = tresc.IndexOf("=[", StringComparison.Ordinal);
@@ -596,23 +596,23 @@ namespace TrenerUstawki {
       var t = Encja(bohater);
       // The next opponent is read from the local hero, falling back to the player entity. 0 or
       // missing means unknown, and no preview is built.
-      var kolejka = Liczba(t, "NEXT_OPPONENT_PLAYER_ID");
+      var nastepnyRywal = Liczba(t, "NEXT_OPPONENT_PLAYER_ID");
       int enc;
-      if (kolejka <= 0 && _encjeGraczy.TryGetValue(pid, out enc))
-        kolejka = Liczba(Encja(enc), "NEXT_OPPONENT_PLAYER_ID");
-      if (kolejka <= 0) return null;
+      if (nastepnyRywal <= 0 && _encjeGraczy.TryGetValue(pid, out enc))
+        nastepnyRywal = Liczba(Encja(enc), "NEXT_OPPONENT_PLAYER_ID");
+      if (nastepnyRywal <= 0) return null;
       int kandydat = -1;
       foreach (var kv in _encje) {
         if (Tekst(kv.Value, "CARDTYPE") != "HERO") continue;
-        if (Liczba(kv.Value, "PLAYER_ID") != kolejka || Liczba(kv.Value, "CONTROLLER") == pid) continue;
+        if (Liczba(kv.Value, "PLAYER_ID") != nastepnyRywal || Liczba(kv.Value, "CONTROLLER") == pid) continue;
         // Only a hero in SETASIDE with that PLAYER_ID is taken as the next rival.
         if (Tekst(kv.Value, "ZONE") == "SETASIDE") { kandydat = kv.Key; break; }
       }
-      string naglowek;
-      if (kandydat < 0 || !_karty.TryGetValue(kandydat, out naglowek)) return null;
+      string kartaRywala;
+      if (kandydat < 0 || !_karty.TryGetValue(kandydat, out kartaRywala)) return null;
       MigawkaWalki ostatnia;
       // The rival's board is the one captured at their last recorded fight, found by hero card id.
-      if (!_planszaRywala.TryGetValue(naglowek, out ostatnia) || ostatnia.Ich.Count == 0) return null;
+      if (!_planszaRywala.TryGetValue(kartaRywala, out ostatnia) || ostatnia.Ich.Count == 0) return null;
       var teraz = Encja(kandydat);
       // A negative Walka keeps previews apart from real fight numbers, which start at 1.
       // StaraPlansza is the age of the board in rounds. For example, round 7 with a board from
@@ -827,12 +827,12 @@ namespace TrenerUstawki {
       if (gracz != null) s.Zloto = Liczba(gracz, "RESOURCES") + Liczba(gracz, "TEMP_RESOURCES") - Liczba(gracz, "RESOURCES_USED");
       s.TuraPoziomu = new Dictionary<int, int>(_turaPoziomu);
 
-      var puli = new Dictionary<string, int>();
+      var plansza = new Dictionary<string, int>();
       var wRundzie = new Dictionary<string, HashSet<string>>();
       var kopie = new Dictionary<string, int>();
       var nazwaKopii = new Dictionary<string, string>();
       var agonieZPuli = new Dictionary<string, List<KeyValuePair<int, HashSet<string>>>>();
-      int podn = -1;
+      int idUlepszenia = -1;
       var wzmocnieniaTeraz = new Dictionary<string, int[]>(StringComparer.Ordinal);
       foreach (var kv in _encje) {
         var t = kv.Value;
@@ -841,18 +841,18 @@ namespace TrenerUstawki {
         int kontroler = Liczba(t, "CONTROLLER");
         // With several tech-up cards in play, the one with the highest entity id sets the upgrade
         // cost.
-        if (karta != null && karta.StartsWith("TB_BaconShopTechUp", StringComparison.Ordinal) && zona == "PLAY" && kontroler == lp && kv.Key > podn) {
-          podn = kv.Key; s.KosztUlepszenia = Liczba(t, "COST");
+        if (karta != null && karta.StartsWith("TB_BaconShopTechUp", StringComparison.Ordinal) && zona == "PLAY" && kontroler == lp && kv.Key > idUlepszenia) {
+          idUlepszenia = kv.Key; s.KosztUlepszenia = Liczba(t, "COST");
         }
         bool jestStronnik = Tekst(t, "CARDTYPE") == "MINION";
         bool pula = Tekst(t, "IS_BACON_POOL_MINION") == "1";
         bool moj = jestStronnik && kontroler == lp;
-        bool wPuli = moj && zona == "PLAY";
+        bool naPlanszy = moj && zona == "PLAY";
         bool wrekach = moj && zona == "HAND";
         string agonieZ = null;
-        int eWalkax;
-        if (jestStronnik && pula && kontroler != lp && _encjaWalka.TryGetValue(kv.Key, out eWalkax)) {
-          foreach (var ost in _ostatniaWalka) if (ost.Value == eWalkax) { agonieZ = ost.Key; break; }
+        int walkaEncji;
+        if (jestStronnik && pula && kontroler != lp && _encjaWalka.TryGetValue(kv.Key, out walkaEncji)) {
+          foreach (var ost in _ostatniaWalka) if (ost.Value == walkaEncji) { agonieZ = ost.Key; break; }
         }
         // Out of combat, opponent-controlled minions and spells in PLAY with a positive position
         // are the tavern offer.
@@ -866,16 +866,16 @@ namespace TrenerUstawki {
               // The shop buff for a tribe is the smallest current-minus-base gain among its
               // non-golden shop minions. For example, beasts at +3/+2 and +5/+2 give 3/2.
               if (jestStronnik && Tekst(t, "PREMIUM") != "1" && _bazowe.TryGetValue(kv.Key, out baza) && baza[0] >= 0 && baza[1] >= 0) {
-                int wszw = Liczba(t, "ATK") - baza[0], dolnaHps = Liczba(t, "HEALTH") - baza[1];
-                foreach (var pk in PlemionaEncji(t)) {
+                int zyskAtaku = Liczba(t, "ATK") - baza[0], zyskZdrowia = Liczba(t, "HEALTH") - baza[1];
+                foreach (var plemie in PlemionaEncji(t)) {
                   int[] istn;
-                  if (!wzmocnieniaTeraz.TryGetValue(pk, out istn)) wzmocnieniaTeraz[pk] = new[] { wszw, dolnaHps };
-                  else { istn[0] = Math.Min(istn[0], wszw); istn[1] = Math.Min(istn[1], dolnaHps); }
+                  if (!wzmocnieniaTeraz.TryGetValue(plemie, out istn)) wzmocnieniaTeraz[plemie] = new[] { zyskAtaku, zyskZdrowia };
+                  else { istn[0] = Math.Min(istn[0], zyskAtaku); istn[1] = Math.Min(istn[1], zyskZdrowia); }
                 }
               }
               if (jestStronnik) {
-                var tagi = PlemionaEncji(t);
-                if (tagi.Count == 1) foreach (var k in tagi) {
+                var plemiona = PlemionaEncji(t);
+                if (plemiona.Count == 1) foreach (var k in plemiona) {
                   int n; _plemionaKarczmy.TryGetValue(k, out n);
                   // Single-tribe shop minions raise their tribe's count once per distinct card per
                   // game. The check runs before the card is added to _kartyKarczmy.
@@ -887,10 +887,10 @@ namespace TrenerUstawki {
           }
         }
 
-        if (pula || wPuli || agonieZ != null || wrekach) {
-          var tagi = PlemionaEncji(t);
-          foreach (string p in tagi) {
-            if (wPuli) Dodaj(puli, p);
+        if (pula || naPlanszy || agonieZ != null || wrekach) {
+          var plemiona = PlemionaEncji(t);
+          foreach (string p in plemiona) {
+            if (naPlanszy) Dodaj(plansza, p);
             if (pula && !string.IsNullOrEmpty(karta)) {
               HashSet<string> pp;
               if (!wRundzie.TryGetValue(p, out pp)) { pp = new HashSet<string>(); wRundzie[p] = pp; }
@@ -900,12 +900,12 @@ namespace TrenerUstawki {
           if (agonieZ != null) {
             List<KeyValuePair<int, HashSet<string>>> lista;
             if (!agonieZPuli.TryGetValue(agonieZ, out lista)) { lista = new List<KeyValuePair<int, HashSet<string>>>(); agonieZPuli[agonieZ] = lista; }
-            lista.Add(new KeyValuePair<int, HashSet<string>>(kv.Key, tagi));
+            lista.Add(new KeyValuePair<int, HashSet<string>>(kv.Key, plemiona));
           }
           if (jestStronnik && !string.IsNullOrEmpty(karta)) {
             string czysta = Bazowa(karta, kv.Key, s);
             if (pula) s.KartyWPuli.Add(czysta);
-            if (wPuli || wrekach) s.MojeKarty.Add(czysta);
+            if (naPlanszy || wrekach) s.MojeKarty.Add(czysta);
             if (wrekach) s.MojaReka.Add(czysta);
             if (czysta == karta && !karta.StartsWith("TB_BaconUps", StringComparison.Ordinal)) {
               string nm; _nazwy.TryGetValue(kv.Key, out nm);
@@ -919,7 +919,7 @@ namespace TrenerUstawki {
           }
           // Pairs count non-golden copies in play or hand. A name from the entity name cache wins
           // over a card id.
-          if ((wPuli || wrekach) && !string.IsNullOrEmpty(karta) && !karta.EndsWith("_G", StringComparison.Ordinal) && !karta.StartsWith("TB_BaconUps", StringComparison.Ordinal) && Tekst(t, "PREMIUM") != "1") {
+          if ((naPlanszy || wrekach) && !string.IsNullOrEmpty(karta) && !karta.EndsWith("_G", StringComparison.Ordinal) && !karta.StartsWith("TB_BaconUps", StringComparison.Ordinal) && Tekst(t, "PREMIUM") != "1") {
             Dodaj(kopie, karta);
             if (!nazwaKopii.ContainsKey(karta) || _nazwy.ContainsKey(kv.Key)) nazwaKopii[karta] = NazwaKarty(kv.Key);
           }
@@ -940,7 +940,7 @@ namespace TrenerUstawki {
         if (moc != null && Tekst(moc, "EXHAUSTED") != "1" && s.Zloto >= Liczba(moc, "COST")) s.MocDoUzycia = true;
       }
       if (!s.Walka && s.Tura > 0) s.PrzedWalka = PrzygotujPrzedWalka(lp, s.Tura);
-      s.Plansza = puli.OrderByDescending(k => k.Value).ThenBy(k => k.Key, StringComparer.Ordinal).ToList();
+      s.Plansza = plansza.OrderByDescending(k => k.Value).ThenBy(k => k.Key, StringComparer.Ordinal).ToList();
       var pojedyncze = _plemionaKarczmy.OrderByDescending(k => k.Value).ThenBy(k => k.Key, StringComparer.Ordinal).Select(k => k.Key).ToList();
       // Pool tribes with at least 3 distinct cards are appended after the shop tribes, and at most
       // 5 tribes are kept.
@@ -953,7 +953,7 @@ namespace TrenerUstawki {
         var w = new Dictionary<string, int>();
         // A rival's main tribe comes from up to 7 of their fight-created pool minions, lowest ids
         // first. It is set only when one tribe appears at least 3 times.
-        foreach (var ostatnia in kz.Value.OrderBy(k => k.Key).Take(7)) foreach (string p in ostatnia.Value) Dodaj(w, p);
+        foreach (var wpis in kz.Value.OrderBy(k => k.Key).Take(7)) foreach (string p in wpis.Value) Dodaj(w, p);
         if (w.Count == 0) continue;
         var wygr = w.OrderByDescending(k => k.Value).ThenBy(k => k.Key, StringComparer.Ordinal).First();
         string im;

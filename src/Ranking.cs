@@ -111,7 +111,7 @@ namespace TrenerUstawki
 
             int before = rows.Count;
             // Snapshot of the file rows, used to detect whether the merge changed anything.
-            Dictionary<string, string> mzef = new Dictionary<string, string>(rows, StringComparer.Ordinal);
+            Dictionary<string, string> zPliku = new Dictionary<string, string>(rows, StringComparer.Ordinal);
             // Gdy RatingAfter jest 0, bierz Rating (przed partią); partii z ratingiem 0 nie zapisuj.
             try
             {
@@ -150,7 +150,7 @@ namespace TrenerUstawki
                 string old;
                 // Only keys already in the file are checked here; new keys show up through the
                 // count comparison below.
-                if (mzef.TryGetValue(kv.Key, out old) && old != kv.Value) { zmieniono = true; break; }
+                if (zPliku.TryGetValue(kv.Key, out old) && old != kv.Value) { zmieniono = true; break; }
             }
 
             try
@@ -165,7 +165,7 @@ namespace TrenerUstawki
 
             // Built from the merged rows, so the result is complete even if the write above
             // failed.
-            var setki = new List<KeyValuePair<DateTime, int>>();
+            var wynik = new List<KeyValuePair<DateTime, int>>();
             foreach (string line in rows.Values)
             {
                 string[] f = line.Split(';');
@@ -175,9 +175,9 @@ namespace TrenerUstawki
                 int r;
                 if (!DateTime.TryParseExact(f[0], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) continue;
                 if (!int.TryParse(f[2], out r)) continue;
-                setki.Add(new KeyValuePair<DateTime, int>(d, r));
+                wynik.Add(new KeyValuePair<DateTime, int>(d, r));
             }
-            return setki.OrderBy(k => k.Key).ToList();
+            return wynik.OrderBy(k => k.Key).ToList();
         }
     }
 }

@@ -20,12 +20,12 @@ namespace TrenerUstawki
                 wyniki[w]++;
                 // Damage is the winner's surviving levels plus the player level. It is capped by
                 // LimitObrazen only when that limit is positive.
-                int o = obr + m.NaszPoziom;
-                int o2 = obr + m.IchPoziom;
-                if (m.LimitObrazen > 0) { o = Math.Min(o, m.LimitObrazen); o2 = Math.Min(o2, m.LimitObrazen); }
+                int naszCios = obr + m.NaszPoziom;
+                int ichCios = obr + m.IchPoziom;
+                if (m.LimitObrazen > 0) { naszCios = Math.Min(naszCios, m.LimitObrazen); ichCios = Math.Min(ichCios, m.LimitObrazen); }
                 // Lethal counts are subsets of the win and loss counts.
-                if (w == 0 && m.IchZycie > 0 && o >= m.IchZycie) wyniki[3]++;
-                if (w == 2 && m.NaszeZycie > 0 && o2 >= m.NaszeZycie) wyniki[4]++;
+                if (w == 0 && m.IchZycie > 0 && naszCios >= m.IchZycie) wyniki[3]++;
+                if (w == 2 && m.NaszeZycie > 0 && ichCios >= m.NaszeZycie) wyniki[4]++;
             }
             // An ile of 0 gives NaN.
             return wyniki.Select(x => (double)x / ile).ToArray();
@@ -48,21 +48,21 @@ namespace TrenerUstawki
                     if (z.Efekt != null && z.Efekt.Przerwa <= 0)
                         Wzmocnij(z, strony[s], z.Efekt.A * Math.Min(2, z.Efekt.NaWalke) * 0.5, z.Efekt.H * Math.Min(2, z.Efekt.NaWalke) * 0.5, z.Efekt.Siebie, los);
                 }
-            var gracz = new int[2];
+            var kolejny = new int[2];
             // The side with more units attacks first. On a tie the first attacker is random.
-            int s2 = strony[0].Count > strony[1].Count ? 0 : strony[1].Count > strony[0].Count ? 1 : los.Next(2);
+            int atakuje = strony[0].Count > strony[1].Count ? 0 : strony[1].Count > strony[0].Count ? 1 : los.Next(2);
             // After 400 attacks the fight ends as a draw.
             for (int tura = 0; strony[0].Count > 0 && strony[1].Count > 0 && tura++ < 400; )
             {
-                var atak = strony[s2]; var cel = strony[1 - s2];
+                var atak = strony[atakuje]; var cel = strony[1 - atakuje];
                 // If neither side has attack, the loop stops and the result is a draw.
-                if (!atak.Any(x => x.Atak > 0)) { if (!cel.Any(x => x.Atak > 0)) break; s2 = 1 - s2; continue; }
-                if (gracz[s2] >= atak.Count) gracz[s2] = 0;
-                int k = gracz[s2]; int tryb = 0;
-                while (atak[k].Atak <= 0 && tryb++ < atak.Count) k = (k + 1) % atak.Count;
+                if (!atak.Any(x => x.Atak > 0)) { if (!cel.Any(x => x.Atak > 0)) break; atakuje = 1 - atakuje; continue; }
+                if (kolejny[atakuje] >= atak.Count) kolejny[atakuje] = 0;
+                int k = kolejny[atakuje]; int proby = 0;
+                while (atak[k].Atak <= 0 && proby++ < atak.Count) k = (k + 1) % atak.Count;
                 var z1 = atak[k];
-                int dozLiczba = z1.Szal ? 2 : 1;
-                for (int d = 0; d < dozLiczba; d++)
+                int ileAtakow = z1.Szal ? 2 : 1;
+                for (int d = 0; d < ileAtakow; d++)
                 {
                     // A second Szal attack is skipped if the attacker died or the target side is
                     // empty.
@@ -75,10 +75,10 @@ namespace TrenerUstawki
                     if (sm1 > 0) PoSmierciach(strony[0], sm1, los);
                     if (sm2 > 0) PoSmierciach(strony[1], sm2, los);
                 }
-                int nk = atak.IndexOf(z1);
+                int nowyIndeks = atak.IndexOf(z1);
                 // If z1 died, index k now holds the unit that shifted into its slot.
-                gracz[s2] = nk >= 0 ? nk + 1 : k;
-                s2 = 1 - s2;
+                kolejny[atakuje] = nowyIndeks >= 0 ? nowyIndeks + 1 : k;
+                atakuje = 1 - atakuje;
             }
             if (strony[0].Count > 0 && strony[1].Count == 0) { obrazenia = strony[0].Sum(x => x.Poziom); return 0; }
             if (strony[1].Count > 0 && strony[0].Count == 0) { obrazenia = strony[1].Sum(x => x.Poziom); return 2; }
