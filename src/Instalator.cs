@@ -44,9 +44,9 @@ namespace TrenerUstawki
             {
                 // Trailing backslashes are trimmed so "...\TrenerUstawki\" equals
                 // "...\TrenerUstawki". Windows paths compare case-insensitively.
-                string tens = Path.GetFullPath(Path.GetDirectoryName(TenPlik)).TrimEnd('\\');
+                string tenFolder = Path.GetFullPath(Path.GetDirectoryName(TenPlik)).TrimEnd('\\');
                 string folder = Path.GetFullPath(FolderProgramu).TrimEnd('\\');
-                return !string.Equals(tens, folder, StringComparison.OrdinalIgnoreCase);
+                return !string.Equals(tenFolder, folder, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception) { return false; }
         }
@@ -62,10 +62,10 @@ namespace TrenerUstawki
                 // Gdy w folderze instalacji stoi już wersja co najmniej tak nowa,
                 // nie instalujemy ponownie (i nie pytamy), tylko od razu ją uruchamiamy.
                 int wersjaInstal = 0;
-                string wFile = Path.Combine(Pliki.Folder, "wersja_uruchomiona.txt");
+                string plikWersji = Path.Combine(Pliki.Folder, "wersja_uruchomiona.txt");
                 // A missing or unparsable version file leaves 0, so the install proceeds.
-                if (File.Exists(ExeProgramu) && File.Exists(wFile))
-                    int.TryParse(File.ReadAllText(wFile).Trim(), out wersjaInstal);
+                if (File.Exists(ExeProgramu) && File.Exists(plikWersji))
+                    int.TryParse(File.ReadAllText(plikWersji).Trim(), out wersjaInstal);
                 if (File.Exists(ExeProgramu) && wersjaInstal >= Aktualizacje.MojaWersja)
                 {
                     Process.Start(new ProcessStartInfo(ExeProgramu) { WorkingDirectory = FolderProgramu });

@@ -204,8 +204,8 @@ namespace TrenerUstawki
         {
             // The transparent background makes the whole row hit-testable, gaps included. With no
             // background only the text and badge would catch clicks.
-            var dol = new DockPanel { Margin = new Thickness(0, 2, 0, 2), Width = Szerokosc, Background = Brushes.Transparent };
-            var ikonk = new Border
+            var wiersz = new DockPanel { Margin = new Thickness(0, 2, 0, 2), Width = Szerokosc, Background = Brushes.Transparent };
+            var ikona = new Border
             {
                 Width = 24, Height = 24, CornerRadius = new CornerRadius(6), Background = KolorOceny(ocena),
                 Margin = new Thickness(0, 0, 8, 0),
@@ -213,14 +213,14 @@ namespace TrenerUstawki
             };
             // The rating badge docks left and the last child fills the remaining width, since
             // LastChildFill is on by default.
-            DockPanel.SetDock(ikonk, Dock.Left);
-            dol.Children.Add(ikonk);
+            DockPanel.SetDock(ikona, Dock.Left);
+            wiersz.Children.Add(ikona);
             var sr = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             sr.Children.Add(new TextBlock { Text = nazwa, Foreground = wybrany ? Zielony : Brushes.White, FontWeight = FontWeights.SemiBold, FontSize = 12.5, FontFamily = Styl.Tekstowa, TextTrimming = TextTrimming.CharacterEllipsis });
             if (!string.IsNullOrEmpty(opis))
                 sr.Children.Add(new TextBlock { Text = opis, Foreground = Styl.Szary, FontSize = 11, FontFamily = Styl.Tekstowa, TextWrapping = TextWrapping.Wrap });
-            dol.Children.Add(sr);
-            return dol;
+            wiersz.Children.Add(sr);
+            return wiersz;
         }
     }
 }

@@ -107,13 +107,13 @@ namespace TrenerUstawki
             _ksztalt.RenderTransform = ruch;
             // Lifts the arrow up to 10 px above the window's bottom edge and back again; one full
             // cycle takes 900 ms.
-            var tick = new DoubleAnimation(0, -10, new Duration(TimeSpan.FromMilliseconds(450)))
+            var puls = new DoubleAnimation(0, -10, new Duration(TimeSpan.FromMilliseconds(450)))
             {
                 AutoReverse = true,
                 RepeatBehavior = RepeatBehavior.Forever,
                 EasingFunction = new SineEase()
             };
-            ruch.BeginAnimation(TranslateTransform.YProperty, tick);
+            ruch.BeginAnimation(TranslateTransform.YProperty, puls);
 
             MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e)
             {

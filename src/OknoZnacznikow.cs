@@ -66,9 +66,9 @@ namespace TrenerUstawki
                 {
                     // If a card id is listed more than once, a CORE entry wins over any other
                     // role.
-                    var ostateczne = build.Karty.FirstOrDefault(k => (k.Id == karczma[i].Value && k.Rola == "CORE")) ??
+                    var karta = build.Karty.FirstOrDefault(k => (k.Id == karczma[i].Value && k.Rola == "CORE")) ??
                                     build.Karty.FirstOrDefault(k => k.Id == karczma[i].Value);
-                    if (ostateczne != null) doBuildu.Add(Tuple.Create(i, ostateczne.Rola));
+                    if (karta != null) doBuildu.Add(Tuple.Create(i, karta.Rola));
                 }
                 if (dlaPartnera != null && dlaPartnera(karczma[i].Value)) doPartnera.Add(i);
             }
@@ -102,13 +102,13 @@ namespace TrenerUstawki
             _plotno.Children.Clear();
             var h = obszar.Height;
             var szer = obszar.Width;
-            var n2 = karczma.Count;
+            var ile = karczma.Count;
             foreach (var o in doBuildu)
             {
                 var zloto = o.Item2 == "CORE";
                 // Slots are centred on the area. For example, 5 cards, slot 0, width 1920, height
                 // 1080 and KarczmaOdstep 0.1 give 960 + (0 - 2) * 0.1 * 1080 = 744.
-                var x = szer / 2 + (o.Item1 - (n2 - 1) / 2.0) * n.KarczmaOdstep * h;
+                var x = szer / 2 + (o.Item1 - (ile - 1) / 2.0) * n.KarczmaOdstep * h;
                 var y = (n.KarczmaY - 0.135) * h;
                 var bok = 0.042 * h;
                 var kratka = new Border
@@ -163,10 +163,10 @@ namespace TrenerUstawki
 
             foreach (var i in doPartnera)
             {
-                var x = szer / 2 + (i - (n2 - 1) / 2.0) * n.KarczmaOdstep * h;
+                var x = szer / 2 + (i - (ile - 1) / 2.0) * n.KarczmaOdstep * h;
                 var y = (n.KarczmaY - 0.010) * h;
                 var bok = 0.034 * h;
-                var kratka = new Path
+                var strzalka = new Path
                 {
                     Data = Geometry.Parse("M0,0 L10,6 L0,12 L3,6 Z"),
                     Stretch = Stretch.Uniform,
@@ -179,14 +179,14 @@ namespace TrenerUstawki
                     Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 6, ShadowDepth = 0, Opacity = 0.8 },
                 };
                 // Set just right of the slot centre, apart from the build badge.
-                Canvas.SetLeft(kratka, x + 0.012 * h);
-                Canvas.SetTop(kratka, y - bok * 0.6);
-                _plotno.Children.Add(kratka);
+                Canvas.SetLeft(strzalka, x + 0.012 * h);
+                Canvas.SetTop(strzalka, y - bok * 0.6);
+                _plotno.Children.Add(strzalka);
             }
 
             if (najlepszy >= 0)
             {
-                var x = szer / 2 + (najlepszy - (n2 - 1) / 2.0) * n.KarczmaOdstep * h;
+                var x = szer / 2 + (najlepszy - (ile - 1) / 2.0) * n.KarczmaOdstep * h;
                 var y = (n.KarczmaY - 0.075) * h;
                 var bok = 0.030 * h;
                 var gwiazda = new Path
@@ -212,7 +212,7 @@ namespace TrenerUstawki
                 // number of offered cards.
                 var m = ustawienie.Length;
                 // The move labels sit below the row, mirroring the build badges above it.
-                var yGwiazdki = (n.KarczmaY + 0.135) * h;
+                var yEtykiet = (n.KarczmaY + 0.135) * h;
                 for (var i = 0; i < m; i++)
                 {
                     // Entries hold 1-based target positions; a card already in place (value i + 1)
@@ -240,7 +240,7 @@ namespace TrenerUstawki
                     // Measured so the label can be centred on both axes.
                     ramka.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                     Canvas.SetLeft(ramka, x - ramka.DesiredSize.Width / 2);
-                    Canvas.SetTop(ramka, yGwiazdki - ramka.DesiredSize.Height / 2);
+                    Canvas.SetTop(ramka, yEtykiet - ramka.DesiredSize.Height / 2);
                     _plotno.Children.Add(ramka);
                 }
             }

@@ -16,12 +16,12 @@ namespace TrenerUstawki
         {
             var sb = new StringBuilder();
             int n = gry.Count;
-            bool mini = gry.Count > 0 && gry.All(g => g.Tryb == "duo");
+            bool tylkoDuo = gry.Count > 0 && gry.All(g => g.Tryb == "duo");
             // These two static fields are shared with KolorMiejsca and AppendTabela, so each call
             // resets them. The small scale applies only when every game is "duo". An empty or
             // mixed history uses the 8-player scale.
-            _granica = mini ? 2 : 4;
-            _maks = mini ? 4 : 8;
+            _granica = tylkoDuo ? 2 : 4;
+            _maks = tylkoDuo ? 4 : 8;
             int top = gry.Count(g => g.Miejsce <= _granica);
             int wygr = gry.Count(g => g.Miejsce == 1);
 
@@ -70,13 +70,13 @@ td{padding:6px 8px;border-bottom:1px solid #24242f}
                 // Height grows as the placement improves. With 8 players, place 1 gives (9-1)*14 =
                 // 112px and place 8 gives 14px. In duo, place 1 gives 4*28 = 112px and place 4
                 // gives 28px, so both scales fit the 120px container.
-                int wys = (_maks + 1 - g.Miejsce) * (mini ? 28 : 14);
+                int wys = (_maks + 1 - g.Miejsce) * (tylkoDuo ? 28 : 14);
                 sb.Append($"<div title='{H(g.Data + " – " + g.Bohater + " – miejsce " + g.Miejsce)}' style='height:{wys}px;background:{KolorMiejsca(g.Miejsce)}'></div>");
             }
             sb.Append("</div>");
 
             // --- Ranking w czasie ---
-            var ranking = Ranking.Wczytaj(mini);
+            var ranking = Ranking.Wczytaj(tylkoDuo);
             sb.Append("<h2>Ranking</h2>");
             if (ranking.Count >= 2)
             {
@@ -176,7 +176,7 @@ td{padding:6px 8px;border-bottom:1px solid #24242f}
             // Groups are ordered by game count, with ties going to the lower (better) average
             // place.
             var grupy = gry.GroupBy(klucz)
-                .Select(g => new { Nazwa = g.Key, N = g.Count(), Srednie = g.Average(x => x.Miejsce), Top4 = g.Count(x => x.Miejsce <= _granica), Wygrane = g.Count(x => x.Miejsce == 1) })
+                .Select(g => new { Nazwa = g.Key, N = g.Count(), Srednie = g.Average(x => x.Miejsce), WTopie = g.Count(x => x.Miejsce <= _granica), Wygrane = g.Count(x => x.Miejsce == 1) })
                 .OrderByDescending(g => g.N).ThenBy(g => g.Srednie)
                 .Take(ile).ToList();
 
@@ -189,7 +189,7 @@ td{padding:6px 8px;border-bottom:1px solid #24242f}
                 string kolor = g.Srednie <= srodek - 1 ? "#5fbf6f" : g.Srednie <= srodek ? "#e8c04a" : "#d9645a";
                 // An average of 1 gives 7/7 = 100% bar width. An average of 8 gives 0, which Pasek
                 // raises to 2%.
-                sb.Append($"<tr><td>{H(g.Nazwa)}</td><td>{g.N}</td><td>{g.Srednie.ToString("0.0", PL)}</td><td>{Pasek(_maks - g.Srednie, _maks - 1, kolor)}</td><td>{Proc(g.Top4, g.N)}</td><td>{g.Wygrane}</td></tr>");
+                sb.Append($"<tr><td>{H(g.Nazwa)}</td><td>{g.N}</td><td>{g.Srednie.ToString("0.0", PL)}</td><td>{Pasek(_maks - g.Srednie, _maks - 1, kolor)}</td><td>{Proc(g.WTopie, g.N)}</td><td>{g.Wygrane}</td></tr>");
             }
             sb.Append("</table>");
         }
