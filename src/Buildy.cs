@@ -130,7 +130,7 @@ namespace TrenerUstawki
             if (!MamDane && File.Exists(Plik))
             {
                 try { Wczytaj(File.ReadAllText(Plik, Encoding.UTF8)); }
-                catch (Exception ey) { Pliki.Loguj("Buildy (plik): " + ey.Message); }
+                catch (Exception ex) { Pliki.Loguj("Buildy (plik): " + ex.Message); }
             }
             // Freshness is judged by the file's write time. A file written within the last 12
             // hours stops the refresh even if loading it failed.
@@ -151,7 +151,7 @@ namespace TrenerUstawki
                     Directory.CreateDirectory(Pliki.Folder);
                     File.WriteAllText(Plik, json, Encoding.UTF8);
                 }
-                catch (Exception ey) { Pliki.Loguj("Buildy (pobieranie): " + ey.Message); }
+                catch (Exception ex) { Pliki.Loguj("Buildy (pobieranie): " + ex.Message); }
                 finally { _pobieranie = false; }
             }) { IsBackground = true }.Start();
         }
@@ -205,8 +205,8 @@ namespace TrenerUstawki
                 if (d.TryGetValue("tips", out tips) && tips is object[])
                 {
                     // Takes the tip with the greatest date string. Tips without a date sort last.
-                    var dt = ((object[])tips).OfType<Dictionary<string, object>>().OrderByDescending(x => S(x, "date") ?? "").FirstOrDefault();
-                    if (dt != null) { b.KiedyWejsc = S(dt, "whenToCommit"); b.Porada = S(dt, "tip"); }
+                    var najnowsza = ((object[])tips).OfType<Dictionary<string, object>>().OrderByDescending(x => S(x, "date") ?? "").FirstOrDefault();
+                    if (najnowsza != null) { b.KiedyWejsc = S(najnowsza, "whenToCommit"); b.Porada = S(najnowsza, "tip"); }
                 }
                 // Builds without CORE cards are dropped, so Wszystkich is always at least 1 in
                 // Dopasuj.
@@ -226,12 +226,12 @@ namespace TrenerUstawki
             var plemiona = new HashSet<string>(s.PlemionaWGrze);
             // With five or more tribes the tribe filter alone is weak, so key cards are also
             // checked one by one.
-            bool nieWszystkieZnane = plemiona.Count >= 5;   // przy dużej liczbie plemion dopasowanie wg plemion słabnie
+            bool duzoPlemion = plemiona.Count >= 5;   // przy dużej liczbie plemion dopasowanie wg plemion słabnie
             foreach (Build b in Wszystkie)
             {
                 if (b.Plemie != null && !plemiona.Contains(b.Plemie)) continue;
                 var kluczowe = b.Kluczowe.ToList();
-                if (nieWszystkieZnane)
+                if (duzoPlemion)
                 {
                     int obce = 0;
                     foreach (KartaBuildu k in kluczowe)
@@ -307,11 +307,11 @@ namespace TrenerUstawki
                     {
                         // REWARD cards are listed under the ADDON heading. Cards with any other
                         // role are not shown.
-                        var kk = b.Karty.Where(k => k.Rola == rola || (rola == "ADDON" && k.Rola == "REWARD")).ToList();
-                        if (kk.Count == 0) continue;
+                        var wRoli = b.Karty.Where(k => k.Rola == rola || (rola == "ADDON" && k.Rola == "REWARD")).ToList();
+                        if (wRoli.Count == 0) continue;
                         string naglowek = rola == "CORE" ? "Kluczowe:" : rola == "ADDON" ? "Dodatki:" : rola == "CYCLE" ? "Do przewijania:" : "Timewarped:";
                         g.Append("<div class='karty'><span class='rola'>" + naglowek + "</span>");
-                        foreach (KartaBuildu k in kk)
+                        foreach (KartaBuildu k in wRoli)
                         {
                             // Without a game state, no card is marked as owned.
                             bool mam = s != null && s.MojeKarty.Contains(k.Id);

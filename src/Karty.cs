@@ -36,7 +36,7 @@ namespace TrenerUstawki
                             _karty[c[0]] = new[] { c[1], c[2], c.Length >= 4 ? c[3] : "" };
                     }
             }
-            catch (Exception ey) { _bladOdczytu = true; Pliki.Loguj("Karty: " + ey.Message); }
+            catch (Exception ex) { _bladOdczytu = true; Pliki.Loguj("Karty: " + ex.Message); }
         }
 
         // Dopisuje widziane karty. Istniejący wpis jest zmieniany tylko wtedy, gdy nowe dane
@@ -88,7 +88,7 @@ namespace TrenerUstawki
                     _zmiany = false;
                     _ostatniZapis = DateTime.Now;
                 }
-                catch (Exception ey) { Pliki.Loguj("Karty (zapis): " + ey.Message); }
+                catch (Exception ex) { Pliki.Loguj("Karty (zapis): " + ex.Message); }
             }
         }
 
