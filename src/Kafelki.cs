@@ -156,12 +156,12 @@ namespace TrenerUstawki
                 srodek.Children.Add(new TextBlock { Text = " " + cechy, Foreground = Styl.Zloty, FontSize = 11, VerticalAlignment = VerticalAlignment.Center });
             siatka.Children.Add(srodek);
 
-            var dol = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) };
+            var liczby = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) };
             // Attack goes on the gold badge and health on the red one. Values are printed as
             // given, zero or negative included.
-            dol.Children.Add(Liczba(atak.ToString(), Color.FromRgb(232, 192, 74)));
-            dol.Children.Add(Liczba(zdrowie.ToString(), Color.FromRgb(230, 90, 80)));
-            siatka.Children.Add(dol);
+            liczby.Children.Add(Liczba(atak.ToString(), Color.FromRgb(232, 192, 74)));
+            liczby.Children.Add(Liczba(zdrowie.ToString(), Color.FromRgb(230, 90, 80)));
+            siatka.Children.Add(liczby);
 
             return new Border
             {
